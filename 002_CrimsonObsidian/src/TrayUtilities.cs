@@ -29,7 +29,7 @@ namespace CrimsonObsidian {
                     if (r.Right<=r.Left || r.Bottom<=r.Top) continue;
                     targets.Add(new DisplayTarget { Path=path, Bounds=Rectangle.FromLTRB(r.Left,r.Top,r.Right,r.Bottom), Label="Display " + (i + 1) + ": " + (r.Right-r.Left) + " × " + (r.Bottom-r.Top) + ", position (" + r.Left + ", " + r.Top + ")" });
                 }
-            } finally { Marshal.ReleaseComObject(desktop); }
+            } finally { if (Marshal.IsComObject(desktop)) Marshal.ReleaseComObject(desktop); }
             return targets;
         }
     }
@@ -76,6 +76,32 @@ namespace CrimsonObsidian {
                 // file into place instead.
                 if(File.Exists(path))File.Replace(pending,path,null); else File.Move(pending,path);
             } finally { if(File.Exists(pending))File.Delete(pending); }
+        }
+    }
+    internal static class AtomicJsonFile {
+        /// <summary>
+        /// Writes through a pending sibling file, then swaps it in and keeps the previous file as
+        /// path.bak, so an interrupted write leaves a readable copy behind.
+        /// </summary>
+        internal static void WriteAllText(string path,string json) {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            string pending=path+".pending-"+Guid.NewGuid().ToString("N");
+            try {
+                File.WriteAllText(pending,json,new UTF8Encoding(false));
+                if(File.Exists(path))File.Replace(pending,path,path+".bak"); else File.Move(pending,path);
+            } finally { if(File.Exists(pending))File.Delete(pending); }
+        }
+        /// <summary>
+        /// Takes the file, else its .bak when the file is missing or fails isValid. Neither valid
+        /// is an error.
+        /// </summary>
+        internal static string ReadAllTextWithRecovery(string path,Func<string,bool> isValid) {
+            foreach(string candidate in new[] { path, path+".bak" }) {
+                if(!File.Exists(candidate))continue;
+                string text=File.ReadAllText(candidate);
+                if(isValid(text))return text;
+            }
+            throw new InvalidDataException("Neither "+path+" nor its backup holds valid data.");
         }
     }
     internal sealed class LibraryPlaybackState { internal string Current; internal string Status; internal string Countdown; internal bool Paused, Busy; }
@@ -250,7 +276,17 @@ namespace CrimsonObsidian {
         /// Wraps a value in PowerShell single quotes, doubling embedded quotes so paths with
         /// apostrophes stay one literal argument; null becomes an empty string.
         /// </summary>
-        private static string Quote(string value) { return "'" + (value ?? "").Replace("'", "''") + "'"; }
+        internal static string Quote(string value) { return "'" + (value ?? "").Replace("'", "''") + "'"; }
+
+        /// <summary>
+        /// Stop makes any script error throw into the catch, which prints the message and exits
+        /// with code 1 so the caller reports failure instead of a false success.
+        /// </summary>
+        internal static string PowerShellArguments(string command) {
+            string wrapped = "$ErrorActionPreference = 'Stop'; $ProgressPreference = 'SilentlyContinue'; " +
+                "try { " + command + " } catch { Write-Output $_.Exception.Message; exit 1 }";
+            return "-NoProfile -ExecutionPolicy Bypass -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(wrapped));
+        }
 
         private void SetBusy(bool value) {
             busy = value; installButton.Enabled = !value; themeSettingsButton.Enabled = !value; uninstallButton.Enabled = !value;
@@ -301,13 +337,9 @@ namespace CrimsonObsidian {
                 statusBox.Text = "Applying native Crimson Obsidian theme layers (" + string.Join(", ", layers.ToArray()) + ")...";
             }
 
-            // Stop makes any script error throw into the catch, which prints the message and exits
-            // with code 1 so the form reports failure instead of a false success.
-            string wrapped = "$ErrorActionPreference = 'Stop'; $ProgressPreference = 'SilentlyContinue'; " +
-                "try { " + command + " } catch { Write-Output $_.Exception.Message; exit 1 }";
             var startInfo = new ProcessStartInfo(
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe"),
-                "-NoProfile -ExecutionPolicy Bypass -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(wrapped))) {
+                TrayApplicationContext.PowerShellPath,
+                PowerShellArguments(command)) {
                 UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true
             };
             SetBusy(true);
@@ -333,6 +365,8 @@ namespace CrimsonObsidian {
                 var result = task.Result;
                 if (result.ExitCode == 0) {
                     statusBox.Text = (uninstall ? "Uninstall completed successfully." : "Installation completed successfully.") + Environment.NewLine + Environment.NewLine + result.Output;
+                    // The display step of the first-run wizard comes before the Library opens.
+                    if (!uninstall) using (var mapping = new DisplayMappingForm(stateRoot, null, true)) mapping.ShowDialog(this);
                     if (openLibraryAfter) {
                         string libraryExe = Path.Combine(stateRoot, "rotation", "CrimsonObsidianTray.exe");
                         if (File.Exists(libraryExe)) {

@@ -7,6 +7,26 @@ using System.Web.Script.Serialization;
 
 namespace CrimsonObsidian
 {
+    internal sealed class WallpaperSetDefinition
+    {
+        public string Id { get; set; }
+        public string Title { get; set; }
+        public string Arc { get; set; }
+        public string StoryBeat { get; set; }
+        public int Sequence { get; set; }
+        public string Status { get; set; }
+        public bool DefaultEnabled { get; set; }
+        internal bool IsLive { get { return string.Equals(Status, "live", StringComparison.OrdinalIgnoreCase); } }
+        internal bool IsReview { get { return string.Equals(Status, "review", StringComparison.OrdinalIgnoreCase); } }
+        internal bool IsArchived { get { return string.Equals(Status, "archived", StringComparison.OrdinalIgnoreCase); } }
+    }
+
+    internal sealed class WallpaperCatalogDocument
+    {
+        public int SchemaVersion { get; set; }
+        public WallpaperSetDefinition[] Sets { get; set; }
+    }
+
     /// <summary>
     /// Loads and validates the wallpaper catalog and answers lookups against it. Every lookup by
     /// set ID ignores case, matching the duplicate check done at load time.

@@ -26,7 +26,7 @@ namespace CrimsonObsidian
         /// The four images every set must contain, with the pixel size each must have exactly.
         /// Their order also drives the preview tile layout and the exclusion key lookups.
         /// </summary>
-        private static readonly MonitorArtwork[] RequiredArtwork = new MonitorArtwork[] {
+        internal static readonly MonitorArtwork[] RequiredArtwork = new MonitorArtwork[] {
             new MonitorArtwork("SAM7089", "DISPLAY1-primary-SAM7089-2560x1440.png", "Primary lower-right", 2560, 1440),
             new MonitorArtwork("ACR03F0", "DISPLAY2-lower-left-ACR03F0-2560x1440.png", "Lower-left", 2560, 1440),
             new MonitorArtwork("BVT623C", "DISPLAY3-upper-left-BVT623C-2560x1440.png", "Upper-left", 2560, 1440),
@@ -1150,29 +1150,7 @@ namespace CrimsonObsidian
                 graphics.Clear(Color.Black);
                 graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
-                const int gap = 8;
-                // Preserve the exact 2560/3440 wallpaper scale in the physical layout.
-                var unit = (size.Width - gap * 3) / 6000F;
-                var leftWidth = (int)Math.Round(2560F * unit);
-                var rightWidth = size.Width - gap * 3 - leftWidth;
-                // Both rows share one height: (302 - 24) / 2 = 139 px each, with gaps above,
-                // between and below.
-                var lowerHeight = (size.Height - gap * 3) / 2;
-                var upperHeight = lowerHeight;
-                // The lower row is two left-width tiles centred under the upper row, so canvasX =
-                // (720 - (297 × 2 + 8)) / 2 = 59 for the default preview size.
-                var canvasWidth = leftWidth * 2 + gap;
-                var canvasX = (size.Width - canvasWidth) / 2;
-                // The order of these rectangles must match RequiredArtwork, since the loop below
-                // pairs them by index: primary lower-right, lower-left, upper-left, ultrawide
-                // upper-right.
-                Rectangle[] bounds =
-                {
-                    new Rectangle(canvasX + leftWidth + gap, gap * 2 + lowerHeight, leftWidth, lowerHeight),
-                    new Rectangle(canvasX, gap * 2 + lowerHeight, leftWidth, lowerHeight),
-                    new Rectangle(gap, gap, leftWidth, lowerHeight),
-                    new Rectangle(gap * 2 + leftWidth, gap, rightWidth, upperHeight)
-                };
+                Rectangle[] bounds = PhysicalPanelBounds(size);
                 for (int index = 0; index < RequiredArtwork.Length; index++)
                 {
                     using (Image image = Image.FromFile(Path.Combine(directory, RequiredArtwork[index].Filename)))
@@ -1185,6 +1163,38 @@ namespace CrimsonObsidian
                 }
             }
             return sheet;
+        }
+
+        /// <summary>
+        /// The four panels as the monitors stand, in RequiredArtwork order, shared by the preview
+        /// sheet and the set detail window.
+        /// </summary>
+        internal static Rectangle[] PhysicalPanelBounds(Size size)
+        {
+            const int gap = 8;
+            // Preserve the exact 2560/3440 wallpaper scale in the physical layout.
+            var unit = (size.Width - gap * 3) / 6000F;
+            var leftWidth = (int)Math.Round(2560F * unit);
+            var rightWidth = size.Width - gap * 3 - leftWidth;
+            // Both rows share one height: (302 - 24) / 2 = 139 px each, with gaps above,
+            // between and below.
+            var lowerHeight = (size.Height - gap * 3) / 2;
+            var upperHeight = lowerHeight;
+            // The lower row is two left-width tiles centred under the upper row, so canvasX =
+            // (720 - (297 × 2 + 8)) / 2 = 59 for the default preview size.
+            var canvasWidth = leftWidth * 2 + gap;
+            var canvasX = (size.Width - canvasWidth) / 2;
+            // The order of these rectangles must match RequiredArtwork, since the callers pair
+            // them by index: primary lower-right, lower-left, upper-left, ultrawide
+            // upper-right.
+            Rectangle[] bounds =
+            {
+                new Rectangle(canvasX + leftWidth + gap, gap * 2 + lowerHeight, leftWidth, lowerHeight),
+                new Rectangle(canvasX, gap * 2 + lowerHeight, leftWidth, lowerHeight),
+                new Rectangle(gap, gap, leftWidth, lowerHeight),
+                new Rectangle(gap * 2 + leftWidth, gap, rightWidth, upperHeight)
+            };
+            return bounds;
         }
 
         private static void DrawContained(Graphics graphics, Image image, Rectangle bounds)
@@ -1617,7 +1627,7 @@ namespace CrimsonObsidian
             }
         }
 
-        private sealed class MonitorArtwork
+        internal sealed class MonitorArtwork
         {
             internal readonly string HardwareId;
             internal readonly string Filename;
