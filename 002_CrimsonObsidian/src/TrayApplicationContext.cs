@@ -26,7 +26,7 @@ namespace CrimsonObsidian {
         private IList<WallpaperSetDefinition> catalog;
         private RotationSettings settings;
         private readonly TrayHealthRecord health;
-        private DateTime nextChange;
+        internal DateTime nextChange;
         internal bool paused, busy;
         private bool sessionUnavailable;
         private int failures;
