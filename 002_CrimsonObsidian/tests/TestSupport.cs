@@ -92,7 +92,7 @@ namespace CrimsonObsidian.Tests
 
         internal static T Find<T>(Control root, string text) where T : Control
         {
-            return Find<T>(root, delegate(T control) { return control.Text.Replace("&", "") == text; });
+            return Find<T>(root, delegate(T control) { return control.Text.Replace("&&", "\u0001").Replace("&", "").Replace("\u0001", "&") == text; });
         }
 
         internal static T OpenForm<T>() where T : Form
@@ -109,8 +109,10 @@ namespace CrimsonObsidian.Tests
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
             timer.Tick += delegate
             {
-                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(delegate(Form form) { return form.Visible && form.Text.Contains(titlePart); });
-                Button target = dialog == null ? null : Find<Button>(dialog, button);
+                Button target = Application.OpenForms.Cast<Form>()
+                    .Where(delegate(Form form) { return form.Visible && form.Text.Contains(titlePart); })
+                    .Select(delegate(Form form) { return Find<Button>(form, button); })
+                    .FirstOrDefault(delegate(Button found) { return found != null; });
                 if (target == null) return;
                 timer.Stop();
                 target.PerformClick();

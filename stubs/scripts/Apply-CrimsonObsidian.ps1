@@ -3,7 +3,7 @@
 # installs the library for the Rotation layer and applies the given set through the rotate script.
 param([string]$Mode = 'Stable', [string]$WallpaperSet, [string[]]$Layers = @(), [switch]$SkipValidation)
 $ErrorActionPreference = 'Stop'
-$state = Join-Path ([Environment]::GetFolderPath('LocalApplicationData')) 'Crimson Obsidian'
+$state = Join-Path ([Environment]::GetFolderPath('LocalApplicationData', 'DoNotVerify')) 'Crimson Obsidian'
 $operation = Join-Path $state 'theme-operation.json'
 $record = Join-Path $state 'theme-layers.txt'
 New-Item -ItemType Directory -Force -Path $state | Out-Null

@@ -4,7 +4,7 @@
 param([switch]$SkipStartupShortcut)
 $ErrorActionPreference = 'Stop'
 $package = Split-Path -Parent $PSScriptRoot
-$local = [Environment]::GetFolderPath('LocalApplicationData')
+$local = [Environment]::GetFolderPath('LocalApplicationData', 'DoNotVerify')
 $state = Join-Path $local 'Crimson Obsidian'
 $setsRoot = Join-Path $local 'Microsoft/Windows/Themes/Crimson Obsidian/wallpaper-sets'
 $runtime = Join-Path $state 'rotation'

@@ -3,7 +3,7 @@
 # rotation-state.json, appends to wallpaper-history.json and prints what it applied.
 param([string]$RequestPath, [string]$WallpaperSet, [switch]$Manual)
 $ErrorActionPreference = 'Stop'
-$local = [Environment]::GetFolderPath('LocalApplicationData')
+$local = [Environment]::GetFolderPath('LocalApplicationData', 'DoNotVerify')
 $state = Join-Path $local 'Crimson Obsidian'
 $setsRoot = Join-Path $local 'Microsoft/Windows/Themes/Crimson Obsidian/wallpaper-sets'
 $art = [ordered]@{
@@ -100,6 +100,7 @@ try {
         } else { Write-Output ("{0}: {1}" -f $id, $assignments[$id].Key) }
     }
     Write-Output ("Applied {0} · {1}." -f $chosen.Id, $chosen.Title)
+    exit 0
 } catch {
     Write-Output $_.Exception.Message
     exit 1

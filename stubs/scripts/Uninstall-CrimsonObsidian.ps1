@@ -1,7 +1,7 @@
 # Stand-in for the package's uninstaller (the real one also restores Windows settings and removes
 # shortcuts): takes the recorded layers off and removes what the installer put in place.
 $ErrorActionPreference = 'Stop'
-$local = [Environment]::GetFolderPath('LocalApplicationData')
+$local = [Environment]::GetFolderPath('LocalApplicationData', 'DoNotVerify')
 $state = Join-Path $local 'Crimson Obsidian'
 $record = Join-Path $state 'theme-layers.txt'
 if (Test-Path -LiteralPath $record) {
