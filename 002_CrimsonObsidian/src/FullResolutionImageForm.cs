@@ -246,7 +246,7 @@ namespace CrimsonObsidian
             if (firstDispose) viewerFont.Dispose();
         }
 
-        static Button CreateButton(string text, int width)
+        internal static Button CreateButton(string text, int width)
         {
             return new Button
             {

@@ -41,7 +41,7 @@ namespace CrimsonObsidian {
             layout.Controls.Add(new Label { AutoSize = true, MaximumSize = new Size(590, 0), Margin = new Padding(0, 0, 0, 10), Text = "Package folder: " + (packageRoot ?? "not found") }, 0, 0);
 
             var layerPanel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false };
-            string[] layerTexts = { "Obsidian & crimson Windows 11 dark palette", "Windows Terminal color scheme (Crimson Obsidian)", "Native Windows event sounds (6 subtle obsidian & chime WAV cues)", "Custom obsidian folder icon and precision cursor set" };
+            string[] layerTexts = { "Obsidian and crimson Windows 11 dark palette", "Windows Terminal color scheme (Crimson Obsidian)", "Native Windows event sounds (6 subtle obsidian & chime WAV cues)", "Custom obsidian folder icon and precision cursor set" };
             layerChecks = new CheckBox[LayerNames.Length];
             for (int i = 0; i < LayerNames.Length; i++) {
                 layerChecks[i] = new CheckBox { AutoSize = true, Checked = true, Text = layerTexts[i], AccessibleName = LayerNames[i] + " layer" };

@@ -116,13 +116,13 @@ namespace CrimsonObsidian
             header.Controls.Add(titleLabel);
 
             Panel toolbar = new Panel { Dock = DockStyle.Bottom, Height = 56, Padding = new Padding(14, 10, 14, 9), BackColor = Color.FromArgb(14, 14, 18) };
-            previousButton = CreateButton("< &Previous chapter", 160);
+            previousButton = FullResolutionImageForm.CreateButton("< &Previous chapter", 160);
             previousButton.Dock = DockStyle.Left;
             previousButton.Click += delegate { ShowChapter(index - 1); };
-            nextButton = CreateButton("&Next chapter >", 160);
+            nextButton = FullResolutionImageForm.CreateButton("&Next chapter >", 160);
             nextButton.Dock = DockStyle.Left;
             nextButton.Click += delegate { ShowChapter(index + 1); };
-            applyButton = CreateButton("&Apply set now", 135);
+            applyButton = FullResolutionImageForm.CreateButton("&Apply set now", 135);
             applyButton.Dock = DockStyle.Right;
             applyButton.Click += delegate { ApplyShown(); };
             statusLabel = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, AutoEllipsis = true, AccessibleName = "Chapter action status" };
@@ -321,21 +321,6 @@ namespace CrimsonObsidian
                 detailFont.Dispose();
                 titleFont.Dispose();
             }
-        }
-
-        static Button CreateButton(string text, int width)
-        {
-            return new Button
-            {
-                Text = text,
-                Width = width,
-                Height = 34,
-                BackColor = Color.FromArgb(86, 13, 18),
-                ForeColor = Color.FromArgb(245, 245, 247),
-                FlatStyle = FlatStyle.Flat,
-                Cursor = Cursors.Hand,
-                Margin = new Padding(4)
-            };
         }
     }
 }
