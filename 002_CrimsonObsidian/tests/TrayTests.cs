@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -29,7 +30,8 @@ namespace CrimsonObsidian.Tests
         {
             using (Sandbox sandbox = new Sandbox().Install())
             {
-                TrayApplicationContext tray = new TrayApplicationContext(false, null);
+                var libraryRequest = new EventWaitHandle(false, EventResetMode.AutoReset);
+                TrayApplicationContext tray = new TrayApplicationContext(false, libraryRequest);
                 ToolStripItemCollection menu = tray.trayIcon.ContextMenuStrip.Items;
                 Assert.Equal("Crimson Obsidian", tray.trayIcon.Text);
                 menu.Cast<ToolStripItem>().First(item => item.Text == "Next wallpaper").PerformClick();
@@ -51,9 +53,13 @@ namespace CrimsonObsidian.Tests
                 ultrawide.PerformClick();
                 Assert.Equal("SAM711A|set-01/DISPLAY4-upper-right-SAM711A-3440x1440.png", sandbox.ReadState("wallpaper-exclusions.txt").Trim());
 
-                menu.Cast<ToolStripItem>().First(item => item.Text == "Open Wallpaper Library").PerformClick();
+                // A second launch with --library signals the running tray; the menu item then
+                // brings the same window forward.
+                libraryRequest.Set();
+                Ui.PumpUntil(() => Ui.OpenForm<WallpaperLibraryForm>() != null);
                 WallpaperLibraryForm library = Ui.OpenForm<WallpaperLibraryForm>();
-                Assert.NotNull(library);
+                menu.Cast<ToolStripItem>().First(item => item.Text == "Open Wallpaper Library").PerformClick();
+                Assert.Single(Application.OpenForms.OfType<WallpaperLibraryForm>());
                 Ui.PumpUntil(() => Ui.Find<Button>(library, b => b.Text.StartsWith("PER-MONITOR EXCLUSIONS (1)")) != null);
                 Ui.PumpUntil(() => Ui.Find<Label>(library, l => l.Text.StartsWith("Now playing: Ember Threshold") && l.Text.Contains("Paused")) != null);
 
