@@ -22,7 +22,7 @@ namespace CrimsonObsidian {
         private readonly ToolStripMenuItem pauseItem, excludeItem;
         private readonly System.Windows.Forms.Timer clock=new System.Windows.Forms.Timer { Interval=1000 };
         private readonly EventWaitHandle libraryRequest;
-        internal WallpaperLibraryForm library;
+        private WallpaperLibraryForm library;
         private IList<WallpaperSetDefinition> catalog;
         private RotationSettings settings;
         private readonly TrayHealthRecord health;
