@@ -27,10 +27,12 @@ namespace CrimsonObsidian {
         private RotationSettings settings;
         private readonly TrayHealthRecord health;
         internal DateTime nextChange;
-        internal bool paused, busy;
+        internal bool paused;
         private bool sessionUnavailable;
         private int failures;
         private CancellationTokenSource running;
+        /// <summary>An engine run is under way.</summary>
+        internal bool Busy { get { return running!=null; } }
 
         internal TrayApplicationContext(bool showLibrary,EventWaitHandle libraryRequest) {
             this.libraryRequest=libraryRequest;
@@ -65,7 +67,7 @@ namespace CrimsonObsidian {
         private void Tick() {
             // The auto-reset event wakes once per second launch with --library.
             if(libraryRequest!=null && libraryRequest.WaitOne(0)) ShowLibrary();
-            if(!paused && !busy && DateTime.Now>=nextChange) {
+            if(!paused && !Busy && DateTime.Now>=nextChange) {
                 ChangeWallpaper("Automatic",null,false,delegate(WallpaperActionResult result) {
                     if(result.Succeeded) failures=0;
                     else if(health.LastOutcome=="Failure") {
@@ -89,7 +91,7 @@ namespace CrimsonObsidian {
 
         private void ChangeWallpaper(string trigger,string set,bool previous,Action<WallpaperActionResult> completed) {
             string waiting=ThemeOperation.IsRunning(stateRoot)?"A theme operation is running. The wallpaper will change when it finishes.":(settings.PauseWhenSessionUnavailable && sessionUnavailable?"The configured desktop is not currently available.":null);
-            if(busy || waiting!=null) {
+            if(Busy || waiting!=null) {
                 if(waiting!=null) { RotationHealth.Waiting(health,waiting); SaveHealth(); }
                 completed(new WallpaperActionResult(false,waiting??"A wallpaper change is already running."));
                 return;
@@ -98,12 +100,12 @@ namespace CrimsonObsidian {
             health.LastTrigger=trigger; health.LastRequestId=request.RequestId;
             string arguments="-NoProfile -ExecutionPolicy Bypass -File \""+enginePath+"\" -RequestPath \""+requestPath+"\"";
             CancellationTokenSource cancellation=new CancellationTokenSource();
-            running=cancellation; busy=true; SynchronizeLibrary();
+            running=cancellation; SynchronizeLibrary();
             Task.Factory.StartNew(delegate {
                 AtomicJsonFile.WriteAllText(requestPath,request.ToJson());
                 return RunPowerShell(arguments,EngineTimeoutMilliseconds,cancellation.Token);
             }).ContinueWith(delegate(Task<ProcessRunResult> task) {
-                running=null; cancellation.Dispose(); busy=false;
+                running=null; cancellation.Dispose();
                 WallpaperActionResult result=task.IsFaulted?new WallpaperActionResult(false,"The wallpaper engine could not run: "+task.Exception.GetBaseException().Message):ToActionResult(task.Result);
                 if(result.Succeeded) RotationHealth.Success(health); else RotationHealth.Failure(health,result.Message);
                 SaveHealth();
@@ -179,8 +181,8 @@ namespace CrimsonObsidian {
             library.SynchronizePlayback(new LibraryPlaybackState {
                 Current=state==null || string.IsNullOrEmpty(state.CurrentSet)?"no chapter applied yet":WallpaperCatalogStore.FriendlyName(catalog,state.CurrentSet),
                 Status=health.LastOutcome=="Success"?"Last change succeeded":(health.LastOutcome=="Failure"?"Last change failed: "+health.LastError:(health.LastOutcome=="Waiting"?"Waiting: "+health.LastWaitingReason:"No wallpaper change yet")),
-                Countdown=paused?"Paused":(busy?"Changing wallpaper...":"Next change in "+(int)remaining.TotalMinutes+":"+remaining.Seconds.ToString("00")),
-                Paused=paused, Busy=busy });
+                Countdown=paused?"Paused":(Busy?"Changing wallpaper...":"Next change in "+(int)remaining.TotalMinutes+":"+remaining.Seconds.ToString("00")),
+                Paused=paused, Busy=Busy });
         }
 
         private void RefreshExcludeItems() {

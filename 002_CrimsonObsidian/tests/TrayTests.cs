@@ -20,8 +20,8 @@ namespace CrimsonObsidian.Tests
 
         static void WaitForEngine(TrayApplicationContext tray)
         {
-            Ui.PumpUntil(() => tray.busy);
-            Ui.PumpUntil(() => !tray.busy);
+            Ui.PumpUntil(() => tray.Busy);
+            Ui.PumpUntil(() => !tray.Busy);
             Ui.Pump(1200);
         }
 
