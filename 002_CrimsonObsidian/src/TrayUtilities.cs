@@ -253,8 +253,9 @@ namespace CrimsonObsidian {
         }
 
         /// <summary>
-        /// An explicit directory wins; otherwise the executable's folder, then its parent, is used
-        /// if it holds a complete package, and finally the remembered source root. Path errors
+        /// An explicit directory wins; otherwise the executable's folder, then its parent, then the
+        /// working folder is used if it holds a complete package, and finally the remembered
+        /// source root. Path errors
         /// during the probe fall through to that last choice.
         /// </summary>
         internal static string ResolveSetupPackageRoot(string stateRoot, string explicitDirectory)
@@ -267,6 +268,7 @@ namespace CrimsonObsidian {
                 string parentDirectory = parent == null ? "" : parent.FullName;
                 if (ThemeManagerForm.IsCompletePackageDirectory(executableDirectory)) return executableDirectory;
                 if (ThemeManagerForm.IsCompletePackageDirectory(parentDirectory)) return parentDirectory;
+                if (ThemeManagerForm.IsCompletePackageDirectory(Environment.CurrentDirectory)) return Environment.CurrentDirectory;
             }
             catch { }
             return ThemeManagerForm.ResolveInitialSourceRoot(stateRoot, null);

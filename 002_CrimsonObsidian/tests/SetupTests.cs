@@ -126,6 +126,9 @@ namespace CrimsonObsidian.Tests
                 }
                 Assert.True(Running("CrimsonObsidian-SetupHost-.*exe --setup"));
                 Stop("CrimsonObsidian-SetupHost-.*exe --setup");
+                // The built wizard runs outside the package and finds it as its working folder.
+                Environment.CurrentDirectory = package;
+                Assert.Equal(package, SetupWizardForm.ResolveSetupPackageRoot(sandbox.State, null));
             }
         }
     }

@@ -128,6 +128,8 @@ namespace CrimsonObsidian.Tests
                 WaitForEngine(tray);
                 Assert.Equal("set-03", CurrentSet(sandbox));
                 Assert.Contains("\"Action\":\"Previous\"", sandbox.ReadState("rotation-request.json"));
+                // The restored setup leaves the history, so nothing earlier is left to restore.
+                Ui.PumpUntil(() => !Ui.Find<Button>(library, "Previous").Enabled);
 
                 Ui.Find<Button>(library, "Pause").PerformClick();
                 Ui.PumpUntil(() => Ui.Find<Button>(library, "Resume") != null);

@@ -1,6 +1,7 @@
 # Stand-in for the package's rotation engine (the real one sets each monitor's wallpaper through
 # Windows). It does the file work the tray and the Library read: picks the set, writes
-# rotation-state.json, appends to wallpaper-history.json and prints what it applied.
+# rotation-state.json, keeps the earlier setups that Previous restores in wallpaper-history.json
+# and prints what it applied.
 param([string]$RequestPath, [string]$WallpaperSet, [switch]$Manual)
 $ErrorActionPreference = 'Stop'
 $local = [Environment]::GetFolderPath('LocalApplicationData', 'DoNotVerify')
@@ -43,7 +44,7 @@ try {
     $currentSet = if ($current) { [string]$current.CurrentSet } else { '' }
     $historyPath = Join-Path $state 'wallpaper-history.json'
     $historyDocument = Read-Json $historyPath
-    $history = if ($historyDocument) { @($historyDocument.Entries) } else { @() }
+    $history = @($historyDocument.Entries | Where-Object { $_ })
 
     switch ($action) {
         'Apply' {
@@ -54,9 +55,11 @@ try {
             $chosen = $null
             for ($i = $history.Count - 1; $i -ge 0 -and -not $chosen; $i--) {
                 $candidate = $sets | Where-Object { $_.Id -eq $history[$i].CurrentSet -and $_.Status -ne 'archived' } | Select-Object -First 1
-                if ($candidate -and $candidate.Id -ne $currentSet -and (Test-Complete $candidate)) { $chosen = $candidate }
+                if ($candidate -and $candidate.Id -ne $currentSet -and (Test-Complete $candidate)) { $chosen = $candidate; $restored = $i }
             }
             if (-not $chosen) { throw 'No earlier wallpaper set can be restored.' }
+            # The restored setup and anything newer leave the history.
+            $history = @($history | Select-Object -First $restored)
         }
         default {
             $disabled = Read-List 'disabled-wallpaper-sets.txt'
@@ -88,7 +91,8 @@ try {
     $entry = [ordered]@{ CurrentSet = $chosen.Id; Mode = $mode; Assignments = $assignments }
     New-Item -ItemType Directory -Force -Path $state | Out-Null
     $entry | ConvertTo-Json -Depth 5 | Set-Content -LiteralPath (Join-Path $state 'rotation-state.json')
-    $history = @($history) + @([pscustomobject]$entry)
+    # Apply and Next keep the outgoing setup, newest last, for Previous.
+    if ($action -ne 'Previous' -and $current) { $history = @($history) + @($current) }
     if ($history.Count -gt 20) { $history = $history[($history.Count - 20)..($history.Count - 1)] }
     [ordered]@{ SchemaVersion = 1; Entries = $history } | ConvertTo-Json -Depth 6 | Set-Content -LiteralPath $historyPath
 
