@@ -255,8 +255,7 @@ namespace CrimsonObsidian {
         /// <summary>
         /// An explicit directory wins; otherwise the executable's folder, then its parent, then the
         /// working folder is used if it holds a complete package, and finally the remembered
-        /// source root. Path errors
-        /// during the probe fall through to that last choice.
+        /// source root. Path errors during the probe fall through to that last choice.
         /// </summary>
         internal static string ResolveSetupPackageRoot(string stateRoot, string explicitDirectory)
         {
