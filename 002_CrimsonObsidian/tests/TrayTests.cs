@@ -130,6 +130,10 @@ namespace CrimsonObsidian.Tests
                 Assert.Contains("\"Action\":\"Previous\"", sandbox.ReadState("rotation-request.json"));
                 // The restored setup leaves the history, so nothing earlier is left to restore.
                 Ui.PumpUntil(() => !Ui.Find<Button>(library, "Previous").Enabled);
+                // Applying the set already showing keeps no entry that Previous could not restore.
+                Ui.Find<Button>(card("set-03"), "Apply set now").PerformClick();
+                WaitForEngine(tray);
+                Assert.DoesNotContain("set-03", sandbox.ReadState("wallpaper-history.json"));
 
                 Ui.Find<Button>(library, "Pause").PerformClick();
                 Ui.PumpUntil(() => Ui.Find<Button>(library, "Resume") != null);

@@ -91,8 +91,8 @@ try {
     $entry = [ordered]@{ CurrentSet = $chosen.Id; Mode = $mode; Assignments = $assignments }
     New-Item -ItemType Directory -Force -Path $state | Out-Null
     $entry | ConvertTo-Json -Depth 5 | Set-Content -LiteralPath (Join-Path $state 'rotation-state.json')
-    # Apply and Next keep the outgoing setup, newest last, for Previous.
-    if ($action -ne 'Previous' -and $current) { $history = @($history) + @($current) }
+    # Apply and Next keep the outgoing setup, newest last, for Previous, when the set changes.
+    if ($action -ne 'Previous' -and $current -and $currentSet -ne $chosen.Id) { $history = @($history) + @($current) }
     if ($history.Count -gt 20) { $history = $history[($history.Count - 20)..($history.Count - 1)] }
     [ordered]@{ SchemaVersion = 1; Entries = $history } | ConvertTo-Json -Depth 6 | Set-Content -LiteralPath $historyPath
 
