@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace CrimsonObsidian
@@ -42,12 +43,12 @@ namespace CrimsonObsidian
                     return 1;
                 }
 
-                // The first argument is always "--setup"; caller arguments are joined with single
-                // spaces without requoting, so an argument containing spaces reaches the tray
-                // application split into several.
+                // The first argument is always "--setup"; each caller argument is quoted, with the
+                // backslashes before a quote or the end doubled, so it reaches the tray application
+                // whole.
                 var arguments = "--setup";
                 if (args != null && args.Length > 0)
-                    arguments += " " + string.Join(" ", args);
+                    arguments += " " + string.Join(" ", Array.ConvertAll(args, delegate(string argument) { return "\"" + Regex.Replace(Regex.Replace(argument, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""; }));
                 var info = new ProcessStartInfo(launcher, arguments);
                 info.WorkingDirectory = root;
                 info.UseShellExecute = false;

@@ -8,8 +8,8 @@ using System.Windows.Forms;
 namespace CrimsonObsidian
 {
     /// <summary>
-    /// Read-only viewer for one image file. It owns the loaded bitmap, its font and the pending
-    /// load's token source, and releases all three in Dispose.
+    /// Read-only viewer for one image file. It owns the loaded bitmap, its font, its icon and the
+    /// pending load's token source, and releases all four in Dispose.
     /// </summary>
     internal sealed class FullResolutionImageForm : Form
     {
@@ -241,9 +241,9 @@ namespace CrimsonObsidian
                 if (image != null) image.Dispose();
             }
             base.Dispose(disposing);
-            // The font is disposed after base.Dispose so no child control still uses it while
-            // being torn down.
-            if (firstDispose) viewerFont.Dispose();
+            // The font and icon are disposed after base.Dispose so no control still uses them
+            // while being torn down.
+            if (firstDispose) { viewerFont.Dispose(); Icon.Dispose(); }
         }
 
         internal static Button CreateButton(string text, int width)

@@ -928,6 +928,9 @@ namespace CrimsonObsidian
             {
                 button.Enabled = false;
                 button.Text = "Applying...";
+                // The caption is not part of the stamp, so this card is rebuilt on the next render
+                // even when the change fails and leaves the stamp unchanged.
+                cardStamps[validation.Definition.Id] = null;
             }
             actionStatusLabel.ForeColor = Color.FromArgb(205, 205, 210);
             actionStatusLabel.Text = "Applying " + validation.Definition.Title + "...";
@@ -1384,8 +1387,8 @@ namespace CrimsonObsidian
                 }
             }
             base.Dispose(disposing);
-            // Fonts are disposed after base.Dispose, because the child controls use them until
-            // they are torn down.
+            // Fonts and the icon are disposed after base.Dispose, because the controls use them
+            // until they are torn down.
             if (firstDispose)
             {
                 badgeFont.Dispose();
@@ -1393,6 +1396,7 @@ namespace CrimsonObsidian
                 sectionFont.Dispose();
                 headerFont.Dispose();
                 libraryFont.Dispose();
+                Icon.Dispose();
             }
         }
 

@@ -320,6 +320,7 @@ namespace CrimsonObsidian
             {
                 detailFont.Dispose();
                 titleFont.Dispose();
+                Icon.Dispose();
             }
         }
     }

@@ -145,6 +145,12 @@ namespace CrimsonObsidian.Tests
                 WaitForEngine(tray);
                 Assert.NotNull(Ui.Find<Label>(library, l => l.Text.Contains("'set-02' is not available to apply")));
                 Assert.Contains("\"LastOutcome\":\"Failure\"", sandbox.ReadState("tray-health.json"));
+
+                // A theme operation refuses the change at once; the card offers Apply again.
+                File.WriteAllText(sandbox.StatePath("theme-operation.json"), "{\"ProcessId\":" + Process.GetCurrentProcess().Id + ",\"StartedAt\":\"" + Process.GetCurrentProcess().StartTime.ToString("o", CultureInfo.InvariantCulture) + "\"}");
+                Ui.Find<Button>(card("set-01"), "Apply set now").PerformClick();
+                Assert.NotNull(Ui.Find<Label>(library, l => l.Text.StartsWith("A theme operation is running.")));
+                Assert.True(Ui.Find<Button>(card("set-01"), "Apply set now").Enabled);
             }
         }
     }
