@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using Xunit;
@@ -104,8 +103,7 @@ namespace CrimsonObsidian.Tests
                     Assert.StartsWith("Theme layers restored.", run("Restore Selected Layers"));
                     Assert.Equal(new[] { "Desktop", "IconsCursors" }, File.ReadAllLines(sandbox.StatePath("theme-layers.txt")));
 
-                    Process self = Process.GetCurrentProcess();
-                    File.WriteAllText(sandbox.StatePath("theme-operation.json"), "{\"ProcessId\":" + self.Id + ",\"StartedAt\":\"" + self.StartTime.ToString("o", CultureInfo.InvariantCulture) + "\"}");
+                    sandbox.StartThemeOperation();
                     Assert.Equal("Another theme operation is running. Try again when it finishes.", run("Apply Selected Layers"));
                 }
             }

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -39,6 +41,13 @@ namespace CrimsonObsidian.Tests
             Directory.CreateDirectory(Path.Combine(State, "rotation"));
             File.Copy(Path.Combine(Package, "scripts", "Rotate-CrimsonObsidianWallpapers.ps1"), Path.Combine(State, "rotation", "Rotate-CrimsonObsidianWallpapers.ps1"));
             return this;
+        }
+
+        /// <summary>Records this test process as a running theme operation.</summary>
+        internal void StartThemeOperation()
+        {
+            Process self = Process.GetCurrentProcess();
+            File.WriteAllText(StatePath("theme-operation.json"), "{\"ProcessId\":" + self.Id + ",\"StartedAt\":\"" + self.StartTime.ToString("o", CultureInfo.InvariantCulture) + "\"}");
         }
 
         internal string StatePath(string name) { return Path.Combine(State, name); }

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -87,7 +86,7 @@ namespace CrimsonObsidian.Tests
                 Assert.InRange((tray.nextChange - DateTime.Now).TotalMinutes, 29, 30);
 
                 // A theme operation in progress holds the change back.
-                File.WriteAllText(sandbox.StatePath("theme-operation.json"), "{\"ProcessId\":" + Process.GetCurrentProcess().Id + ",\"StartedAt\":\"" + Process.GetCurrentProcess().StartTime.ToString("o", CultureInfo.InvariantCulture) + "\"}");
+                sandbox.StartThemeOperation();
                 tray.nextChange = DateTime.Now;
                 Ui.PumpUntil(() => sandbox.ReadState("tray-health.json").Contains("\"LastOutcome\":\"Waiting\""));
                 Assert.Equal("set-01", CurrentSet(sandbox));
@@ -147,7 +146,7 @@ namespace CrimsonObsidian.Tests
                 Assert.Contains("\"LastOutcome\":\"Failure\"", sandbox.ReadState("tray-health.json"));
 
                 // A theme operation refuses the change at once; the card offers Apply again.
-                File.WriteAllText(sandbox.StatePath("theme-operation.json"), "{\"ProcessId\":" + Process.GetCurrentProcess().Id + ",\"StartedAt\":\"" + Process.GetCurrentProcess().StartTime.ToString("o", CultureInfo.InvariantCulture) + "\"}");
+                sandbox.StartThemeOperation();
                 Ui.Find<Button>(card("set-01"), "Apply set now").PerformClick();
                 Assert.NotNull(Ui.Find<Label>(library, l => l.Text.StartsWith("A theme operation is running.")));
                 Assert.True(Ui.Find<Button>(card("set-01"), "Apply set now").Enabled);
