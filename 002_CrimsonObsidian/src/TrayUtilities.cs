@@ -18,7 +18,7 @@ namespace CrimsonObsidian {
         public override string ToString() { return Label; }
         internal static List<DisplayTarget> Enumerate() {
             var targets = new List<DisplayTarget>();
-            IDisplayMappingWallpaper desktop = (IDisplayMappingWallpaper)new DisplayMappingWallpaper();
+            IDesktopWallpaper desktop = (IDesktopWallpaper)new DesktopWallpaper();
             try {
                 uint count = desktop.GetMonitorDevicePathCount();
                 for (uint i=0;i<count;i++) {

@@ -19,7 +19,7 @@ namespace CrimsonObsidian
     [ComImport]
     [Guid("B92B56A9-8B55-4E14-9A89-0199BBB6F93B")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    internal interface IDisplayMappingWallpaper
+    internal interface IDesktopWallpaper
     {
         void SetWallpaper([MarshalAs(UnmanagedType.LPWStr)] string monitorId, [MarshalAs(UnmanagedType.LPWStr)] string wallpaper);
         [return: MarshalAs(UnmanagedType.LPWStr)]

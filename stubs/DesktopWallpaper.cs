@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace CrimsonObsidian
 {
-    internal sealed class DisplayMappingWallpaper : IDisplayMappingWallpaper
+    internal sealed class DesktopWallpaper : IDesktopWallpaper
     {
         private readonly Dictionary<string, string> wallpapers = new Dictionary<string, string>();
 
