@@ -55,7 +55,7 @@ namespace CrimsonObsidian {
                 finally { readySignal.Reset(); }
                 }
             }
-            } finally { if(libraryRequest!=null) ((IDisposable)libraryRequest).Dispose(); }
+            } finally { if(libraryRequest!=null) libraryRequest.Dispose(); }
         }
     }
     internal sealed class DisplayMappingDocument { public int SchemaVersion { get; set; } public Dictionary<string,string> Roles { get; set; } public bool CyclePanels { get; set; } public DisplayMappingDocument() { CyclePanels=true; } }

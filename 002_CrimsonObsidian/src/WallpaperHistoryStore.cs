@@ -49,7 +49,7 @@ namespace CrimsonObsidian
         }
 
         // This schema version belongs to Assistant history, not to
-        // WallpaperRotation.ps1. Changing the rotation engine's local schema
+        // Rotate-CrimsonObsidianWallpapers.ps1. Changing the rotation engine's local schema
         // must never change the supported history contract.
         private const int SupportedSchemaVersion = 1;
         /// <summary>
@@ -206,7 +206,6 @@ namespace CrimsonObsidian
                     StringComparison.OrdinalIgnoreCase
                 );
 
-            int assignmentIndex;
             // Without a top-level set, only mixed modes can be restored, and only when all four
             // monitors used the same set. For example, four assignments with "set-x" give the set
             // ID "set-x".
@@ -217,7 +216,7 @@ namespace CrimsonObsidian
                     return false;
                 }
 
-                for (assignmentIndex = 0; assignmentIndex < assignments.Length; assignmentIndex++)
+                for (int assignmentIndex = 0; assignmentIndex < assignments.Length; assignmentIndex++)
                 {
                     string assignedSetId =
                         (assignments[assignmentIndex].Set ?? string.Empty).Trim();

@@ -418,7 +418,6 @@ namespace CrimsonObsidian
                     loadedResults.Add(validation);
                     if (loadSnapshots)
                     {
-                        MethodInvoker addResult = null;
                         // The snapshot gets its own bitmap copy because the original stays in
                         // loadedResults and is disposed separately through ApplyLoadResult or
                         // DisposeLoadResult.
@@ -432,22 +431,21 @@ namespace CrimsonObsidian
                         snapshot.Favorite = validation.Favorite;
                         try
                         {
-                            if (addResult == null)
-                                addResult = delegate
+                            MethodInvoker addResult = delegate
+                            {
+                                // If the form is closing or a newer load started, the queued
+                                // snapshot is no longer wanted, so its bitmap is freed here.
+                                if (formDisposing || generation != loadGeneration)
                                 {
-                                    // If the form is closing or a newer load started, the queued
-                                    // snapshot is no longer wanted, so its bitmap is freed here.
-                                    if (formDisposing || generation != loadGeneration)
-                                    {
-                                        if (snapshot.Preview != null)
-                                            snapshot.Preview.Dispose();
-                                        return;
-                                    }
-                                    currentResults.Add(snapshot);
-                                    catalog = loadedCatalog;
-                                    RenderCards(0);
-                                    summaryLabel.Text = "Loaded " + currentResults.Count + " of " + loadedCatalog.Count + " sets...";
-                                };
+                                    if (snapshot.Preview != null)
+                                        snapshot.Preview.Dispose();
+                                    return;
+                                }
+                                currentResults.Add(snapshot);
+                                catalog = loadedCatalog;
+                                RenderCards(0);
+                                summaryLabel.Text = "Loaded " + currentResults.Count + " of " + loadedCatalog.Count + " sets...";
+                            };
                             // BeginInvoke throws InvalidOperationException when the window handle
                             // is gone. The snapshot was never handed over in that case, so its
                             // bitmap is released below.
@@ -663,9 +661,7 @@ namespace CrimsonObsidian
             setFlow.ResumeLayout(true);
             if (restoreScroll > 0)
             {
-                MethodInvoker restore = null;
-                if (restore == null)
-                    restore = delegate { if (!IsDisposed) setFlow.AutoScrollPosition = new Point(0, restoreScroll); };
+                MethodInvoker restore = delegate { if (!IsDisposed) setFlow.AutoScrollPosition = new Point(0, restoreScroll); };
                 // Posted so it runs after layout, once the panel knows its scroll range.
                 BeginInvoke(restore);
             }
@@ -1745,4 +1741,5 @@ namespace CrimsonObsidian
         {
             public string CurrentSet { get; set; }
         }
-}}
+    }
+}
