@@ -17,15 +17,15 @@ namespace CrimsonObsidian
                 var launcher = Path.Combine(root, "bin", "CrimsonObsidianTray.exe");
                 if (!File.Exists(launcher))
                 {
-                    var sourceLauncher = Path.Combine(root, "scripts", "Build-CrimsonObsidianTray.ps1");
-                    if (File.Exists(sourceLauncher))
+                    var buildScript = Path.Combine(root, "scripts", "Build-CrimsonObsidianTray.ps1");
+                    if (File.Exists(buildScript))
                     {
                         // A fresh GUID name keeps concurrent or repeated builds from colliding;
                         // the built file is used only if the script actually produced it,
                         // otherwise the missing-file message below appears.
                         var builtLauncher = Path.Combine(Path.GetTempPath(), "CrimsonObsidian-SetupHost-" + Guid.NewGuid().ToString("N") + ".exe");
                         var start = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe"),
-                            "-NoProfile -ExecutionPolicy Bypass -File \"" + sourceLauncher + "\" -ProjectRoot \"" + root + "\" -OutputPath \"" + builtLauncher + "\"");
+                            "-NoProfile -ExecutionPolicy Bypass -File \"" + buildScript + "\" -ProjectRoot \"" + root + "\" -OutputPath \"" + builtLauncher + "\"");
                         start.UseShellExecute = false;
                         start.CreateNoWindow = true;
                         // Waits for the build to finish before checking for its output; the

@@ -307,8 +307,8 @@ namespace CrimsonObsidian {
             bool openLibraryAfter = false;
             string command;
             if (uninstall) {
-                string answer = "Restore any active Crimson Obsidian Windows layers and completely uninstall the Wallpaper Library, shortcuts, and installed wallpaper sets?";
-                if (MessageBox.Show(this, answer, "Confirm Restore & Uninstall", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
+                string question = "Restore any active Crimson Obsidian Windows layers and completely uninstall the Wallpaper Library, shortcuts, and installed wallpaper sets?";
+                if (MessageBox.Show(this, question, "Confirm Restore & Uninstall", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
                 string uninstallScript = Path.Combine(packageRoot, "scripts", "Uninstall-CrimsonObsidian.ps1");
                 command = "& " + Quote(uninstallScript);
                 statusBox.Text = "Restoring previous Windows settings and uninstalling Crimson Obsidian...";

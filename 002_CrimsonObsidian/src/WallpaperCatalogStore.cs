@@ -129,9 +129,7 @@ namespace CrimsonObsidian
                 }
                 // A set that is not live must be marked "review" or "archived". Any other status
                 // is rejected.
-                if (!item.IsLive &&
-                    !string.Equals(item.Status, "review", StringComparison.OrdinalIgnoreCase) &&
-                    !string.Equals(item.Status, "archived", StringComparison.OrdinalIgnoreCase))
+                if (!item.IsLive && !item.IsReview && !item.IsArchived)
                 {
                     throw new InvalidDataException("Wallpaper catalog status is invalid for " + item.Id + ".");
                 }
